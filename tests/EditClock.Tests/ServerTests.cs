@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using Xunit;
+
+public class ServerTests {
+	[Fact]
+	public void AnswersPingServesPageAndGuardsHostAndToken() {
+		using (var app = new App()) {
+			Assert.Equal("worktracking", app.Get("/ping").Body);
+			string page = app.Get("/").Body;
+			Assert.Contains("<title>Work Tracking</title>", page);
+			int start = page.IndexOf("window.WT_SERVER=") + 17;
+			var server = (Dictionary<string, object>)App.Json.DeserializeObject(page.Substring(start, page.IndexOf("</script>", start) - start));
+			Assert.Equal(app.Token, server["token"]);
+			Assert.Equal("none", ((Dictionary<string, object>)server["account"])["mode"]);
+			Assert.Equal(403, app.Send("GET", "/ping", host: "evil.example:" + app.Port).Status);
+			Assert.Equal(403, app.Send("POST", "/api/account", "{\"action\":\"offline\"}").Status);
+		}
+	}
+}
