@@ -2,42 +2,30 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
 
-// One copy of the built program, started serve-only as a user starts it, with folders of its own.
-sealed class App : IDisposable {
+// A built program of the solution, run as its users run it, with a temporary folder of its own.
+abstract class Started : IDisposable {
 	public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 	public readonly string Root = Path.Combine(Path.GetTempPath(), "wt-test-" + Guid.NewGuid().ToString("N"));
-	public string Site;
-	public int Port;
-	public string Token;
 	Process process;
 
-	public App(string site = null) { Site = site; Start(); }
+	public abstract void Start();
 
-	public void Start() {
-		string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EditClock.exe");
+	protected void Launch(string name, string args, Func<bool> ready, Dictionary<string, string> environment = null) {
+		string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 		bool mono = Type.GetType("Mono.Runtime") != null;
-		var info = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\"" : "") { UseShellExecute = false };
-		info.EnvironmentVariables["WT_NO_WINDOW"] = "1";
-		info.EnvironmentVariables["WT_ROOT"] = Path.Combine(Root, "root");
-		info.EnvironmentVariables["WT_DATA_DIR"] = Path.Combine(Root, "data");
-		if (Site != null) info.EnvironmentVariables["WT_SITE"] = Site;
-		string cfg = Path.Combine(Root, "root", "server.json");
-		File.Delete(cfg);
+		var info = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + args) { UseShellExecute = false };
+		if (environment != null) foreach (var e in environment) info.EnvironmentVariables[e.Key] = e.Value;
 		process = Process.Start(info);
 		for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 30000; Thread.Sleep(100)) {
-			try {
-				var d = (Dictionary<string, object>)Json.DeserializeObject(File.ReadAllText(cfg));
-				Port = (int)d["port"];
-				Token = (string)d["token"];
-				if (Send("GET", "/ping").Body == "worktracking") return;
-			} catch (Exception) { }
+			try { if (ready()) return; } catch (Exception) { }
 		}
-		throw new Exception("The program didn't start.");
+		throw new Exception(name + " didn't start.");
 	}
 
 	public void Stop() {
@@ -48,6 +36,36 @@ sealed class App : IDisposable {
 	public void Dispose() {
 		Stop();
 		try { Directory.Delete(Root, true); } catch (IOException) { }
+	}
+}
+
+// EditClock.exe serve-only (WT_NO_WINDOW=1), talked to over HTTP as its page does.
+sealed class App : Started {
+	readonly string site;
+	public int Port;
+	public string Token;
+
+	public App(string site = null) { this.site = site; Start(); }
+
+	public override void Start() {
+		string cfg = Path.Combine(Root, "root", "server.json");
+		File.Delete(cfg);
+		var environment = new Dictionary<string, string> {
+			{ "WT_NO_WINDOW", "1" }, { "WT_ROOT", Path.Combine(Root, "root") }, { "WT_DATA_DIR", Path.Combine(Root, "data") } };
+		if (site != null) environment["WT_SITE"] = site;
+		Launch("EditClock.exe", "", delegate {
+			var d = (Dictionary<string, object>)Json.DeserializeObject(File.ReadAllText(cfg));
+			Port = (int)d["port"];
+			Token = (string)d["token"];
+			return Get("/ping").Body == "worktracking";
+		}, environment);
+	}
+
+	// window.WT_SERVER as the served page holds it.
+	public Dictionary<string, object> Server() {
+		string page = Get("/").Body;
+		int start = page.IndexOf("window.WT_SERVER=") + 17;
+		return (Dictionary<string, object>)Json.DeserializeObject(page.Substring(start, page.IndexOf("</script>", start) - start));
 	}
 
 	public Reply Get(string path) { return Send("GET", path); }
@@ -68,8 +86,35 @@ sealed class App : IDisposable {
 	}
 }
 
+// The online site's stand-in, stubs/Site, with the one account ann:secret.
+sealed class OnlineSite : Started {
+	public readonly int Port;
+
+	public OnlineSite() {
+		var free = new TcpListener(IPAddress.Loopback, 0);
+		free.Start();
+		Port = ((IPEndPoint)free.LocalEndpoint).Port;
+		free.Stop();
+		Directory.CreateDirectory(Root);
+		File.WriteAllText(Path.Combine(Root, "accounts.txt"), "ann:secret\n");
+		Start();
+	}
+
+	public string Url { get { return "http://127.0.0.1:" + Port; } }
+
+	public override void Start() {
+		Launch("Site.exe", Port + " \"" + Path.Combine(Root, "accounts.txt") + "\" \"" + Path.Combine(Root, "data") + "\"",
+			delegate { using (new TcpClient("127.0.0.1", Port)) return true; });
+	}
+
+	// What the account's store in the stand-in holds.
+	public Dictionary<string, object> Work(string user) {
+		return (Dictionary<string, object>)Json.DeserializeObject(File.ReadAllText(Path.Combine(Root, "data", user, "work.json")));
+	}
+}
+
 sealed class Reply {
 	public int Status;
 	public string Head, Body;
-	public Dictionary<string, object> Json { get { return (Dictionary<string, object>)App.Json.DeserializeObject(Body); } }
+	public Dictionary<string, object> Json { get { return (Dictionary<string, object>)Started.Json.DeserializeObject(Body); } }
 }

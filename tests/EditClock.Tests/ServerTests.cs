@@ -6,10 +6,8 @@ public class ServerTests {
 	public void AnswersPingServesPageAndGuardsHostAndToken() {
 		using (var app = new App()) {
 			Assert.Equal("worktracking", app.Get("/ping").Body);
-			string page = app.Get("/").Body;
-			Assert.Contains("<title>Work Tracking</title>", page);
-			int start = page.IndexOf("window.WT_SERVER=") + 17;
-			var server = (Dictionary<string, object>)App.Json.DeserializeObject(page.Substring(start, page.IndexOf("</script>", start) - start));
+			Assert.Contains("<title>Work Tracking</title>", app.Get("/").Body);
+			var server = app.Server();
 			Assert.Equal(app.Token, server["token"]);
 			Assert.Equal("none", ((Dictionary<string, object>)server["account"])["mode"]);
 			Assert.Equal(403, app.Send("GET", "/ping", host: "evil.example:" + app.Port).Status);
