@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,6 +16,10 @@ abstract class Started : IDisposable {
 	Process process;
 
 	public abstract void Start();
+
+	public static Dictionary<string, object>[] Sessions(Dictionary<string, object> state) {
+		return ((object[])state["sessions"]).Cast<Dictionary<string, object>>().ToArray();
+	}
 
 	protected void Launch(string name, string args, Func<bool> ready, Dictionary<string, string> environment = null) {
 		string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);

@@ -13,7 +13,7 @@ public class OnlineTests {
 	}
 
 	static string[] Projects(Dictionary<string, object> state) {
-		return ((object[])state["sessions"]).Cast<Dictionary<string, object>>().Select(s => (string)s["project"]).ToArray();
+		return Started.Sessions(state).Select(s => (string)s["project"]).ToArray();
 	}
 
 	[Fact]
@@ -33,7 +33,7 @@ public class OnlineTests {
 			Assert.Equal("online", ((Dictionary<string, object>)server["account"])["mode"]);
 			Assert.Contains("ann", (string)server["label"]);
 
-			var alpha = ((object[])app.Post("/api/work", new { op = "start", project = "Alpha" }).Json["sessions"]).Cast<Dictionary<string, object>>().Single();
+			var alpha = Started.Sessions(app.Post("/api/work", new { op = "start", project = "Alpha" }).Json).Single();
 			app.Post("/api/work", new { op = "stop" });
 			app.Post("/api/work", new { op = "start", project = "Beta" });
 			app.Post("/api/work", new { op = "delete", id = alpha["id"] });

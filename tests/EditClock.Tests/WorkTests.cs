@@ -5,10 +5,6 @@ using System.Linq;
 using Xunit;
 
 public class WorkTests {
-	static Dictionary<string, object>[] Sessions(Dictionary<string, object> state) {
-		return ((object[])state["sessions"]).Cast<Dictionary<string, object>>().ToArray();
-	}
-
 	[Fact]
 	public void TracksOfflineOnceChosen() {
 		using (var app = new App()) {
@@ -22,19 +18,19 @@ public class WorkTests {
 
 			app.Post("/api/work", new { op = "start", project = "Alpha" });
 			var state = app.Post("/api/work", new { op = "start", project = "Beta" }).Json;
-			var sessions = Sessions(state);
+			var sessions = Started.Sessions(state);
 			Assert.Equal(new[] { "Alpha", "Beta" }, sessions.Select(s => s["project"]));
 			Assert.NotNull(sessions[0]["end"]);
 			Assert.Null(sessions[1]["end"]);
 			Assert.Equal(new object[] { "Alpha", "Beta" }, (object[])state["projects"]);
 
-			Assert.NotNull(Sessions(app.Post("/api/work", new { op = "stop" }).Json)[1]["end"]);
+			Assert.NotNull(Started.Sessions(app.Post("/api/work", new { op = "stop" }).Json)[1]["end"]);
 			var again = app.Post("/api/work", new { op = "stop" });
 			Assert.Equal(400, again.Status);
 			Assert.Equal("Nothing is running.", again.Json["error"]);
 
 			state = app.Post("/api/work", new { op = "delete", id = sessions[0]["id"] }).Json;
-			Assert.Equal("Beta", Sessions(state).Single()["project"]);
+			Assert.Equal("Beta", Started.Sessions(state).Single()["project"]);
 
 			var same = app.Get("/api/work?since=" + state["rev"]).Json;
 			Assert.Equal(state["rev"], same["rev"]);
@@ -56,7 +52,7 @@ public class WorkTests {
 
 			app.Post("/api/account", new { action = "offline" });
 			var state = app.Get("/api/work").Json;
-			Assert.Equal("old", Sessions(state).Single()["id"]);
+			Assert.Equal("old", Started.Sessions(state).Single()["id"]);
 			Assert.Equal(6, state["round"]);
 		}
 	}
