@@ -102,7 +102,7 @@ static class EditClock {
 					TcpListener listener = Listen(port);
 					// With no usable preferred port the listener may get a Windows-chosen port, so
 					// the real port is read back before BootPage and server.json use it.
-					port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+					port = ((IPEndPoint)listener.LocalEndpoint).Port;
 					using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("index.html"))
 					using (var reader = new StreamReader(stream)) page = reader.ReadToEnd();
 					new Thread(delegate() { Serve(listener); }) { IsBackground = true }.Start();
@@ -110,13 +110,13 @@ static class EditClock {
 				}
 				// Also written when another copy is serving, so the file always holds the port and
 				// token of the live server.
-				System.IO.File.WriteAllText(serverCfg, Json.Serialize(new Dictionary<string, object> { { "port", port }, { "token", token } }));
+				File.WriteAllText(serverCfg, Json.Serialize(new Dictionary<string, object> { { "port", port }, { "token", token } }));
 
 				// Headless mode writes the boot page, releases the mutex early so other launches
 				// don't wait 20 seconds, and keeps the process, and with it the background server
 				// thread, alive forever.
 				if (Environment.GetEnvironmentVariable("WT_NO_WINDOW") == "1") {
-					System.IO.File.WriteAllText(Path.Combine(appDir, "index.html"), BootPage(), new UTF8Encoding(false));
+					File.WriteAllText(Path.Combine(appDir, "index.html"), BootPage(), new UTF8Encoding(false));
 					if (hasLock) { single.ReleaseMutex(); hasLock = false; }
 					Thread.Sleep(Timeout.Infinite);
 				}
@@ -125,7 +125,7 @@ static class EditClock {
 				if (AppWindow.ActivateExisting(Title, AppId, ownPath, Title)) { /* the other copy is already on screen */ }
 				else {
 					string bootFile = Path.Combine(appDir, "index.html");
-					System.IO.File.WriteAllText(bootFile, BootPage(), new UTF8Encoding(false));
+					File.WriteAllText(bootFile, BootPage(), new UTF8Encoding(false));
 					string edge = FindEdge();
 					// Without Edge the default browser opens the served page directly, which skips
 					// the boot page and its one-time import.
@@ -135,7 +135,7 @@ static class EditClock {
 						// local storage stays apart from the user's normal browser profile.
 						Process.Start(new ProcessStartInfo {
 							FileName = edge,
-							Arguments = "--app=\"" + new System.Uri(bootFile).AbsoluteUri + "\" --user-data-dir=\"" + profile + "\" --window-size=600,940 --no-first-run --no-default-browser-check",
+							Arguments = "--app=\"" + new Uri(bootFile).AbsoluteUri + "\" --user-data-dir=\"" + profile + "\" --window-size=600,940 --no-first-run --no-default-browser-check",
 							UseShellExecute = false });
 						AppWindow.TagWhenReady(Title, AppId, ownPath, Title, 20000);
 					}
@@ -227,7 +227,7 @@ static class EditClock {
 		// from the file.
 		if (mode == "online") { c["session"] = Protect(session); c["csrf"] = Protect(csrf); }
 		// Callers hold accountLock, so the file matches the in-memory state they just set.
-		System.IO.File.WriteAllText(accountFile, Json.Serialize(c), new UTF8Encoding(false));
+		File.WriteAllText(accountFile, Json.Serialize(c), new UTF8Encoding(false));
 	}
 
 	// The session is encrypted to this Windows user. The page only ever learns the username.
@@ -543,7 +543,7 @@ static class EditClock {
 	}
 
 	// ---- Small helpers --------------------------------------------------------------------
-	static Dictionary<string, object> ReadCfg(string f) { try { return Json.DeserializeObject(System.IO.File.ReadAllText(f)) as Dictionary<string, object> ?? new Dictionary<string, object>(); } catch { return new Dictionary<string, object>(); } }
+	static Dictionary<string, object> ReadCfg(string f) { try { return Json.DeserializeObject(File.ReadAllText(f)) as Dictionary<string, object> ?? new Dictionary<string, object>(); } catch { return new Dictionary<string, object>(); } }
 	static string RandomHex(int bytes) {
 		var b = new byte[bytes];
 		using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
@@ -557,11 +557,11 @@ static class EditClock {
 			Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Microsoft\Edge\Application\msedge.exe",
 			Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Microsoft\Edge\Application\msedge.exe" };
 		// The 32-bit Program Files folder is checked first.
-		foreach (var c in cands) if (System.IO.File.Exists(c)) return c;
-		object reg = Microsoft.Win32.Registry.GetValue(
+		foreach (var c in cands) if (File.Exists(c)) return c;
+		object reg = Registry.GetValue(
 			@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\msedge.exe", "", null);
 		// Reads the key's default value and uses it only if that file exists; otherwise the result
 		// is null and Main opens the default browser.
-		return reg != null && System.IO.File.Exists(reg.ToString()) ? reg.ToString() : null;
+		return reg != null && File.Exists(reg.ToString()) ? reg.ToString() : null;
 	}
 }
