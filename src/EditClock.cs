@@ -294,12 +294,12 @@ static class EditClock {
 			var have = new HashSet<string>();
 			// Collects the session ids already online; a reply that isn't a JSON object gives an
 			// empty set.
-			foreach (var s2 in WorkStore.List(SafeJson(text).ContainsKey("sessions") ? SafeJson(text)["sessions"] : null)) {
-				var sd = s2 as Dictionary<string, object>; if (sd != null && sd.ContainsKey("id")) have.Add(Convert.ToString(sd["id"]));
+			foreach (var item in WorkStore.List(SafeJson(text).ContainsKey("sessions") ? SafeJson(text)["sessions"] : null)) {
+				var sd = item as Dictionary<string, object>; if (sd != null && sd.ContainsKey("id")) have.Add(Convert.ToString(sd["id"]));
 			}
 			int added = 0;
-			foreach (var s2 in WorkStore.List(local["sessions"])) {
-				var sd = s2 as Dictionary<string, object>;
+			foreach (var item in WorkStore.List(local["sessions"])) {
+				var sd = item as Dictionary<string, object>;
 				// Counts only local sessions whose id isn't online. For example, local A, B, C and
 				// online B give 2. Every local session is still sent below.
 				if (sd != null && sd.ContainsKey("id") && !have.Contains(Convert.ToString(sd["id"]))) added++;
@@ -506,10 +506,10 @@ static class EditClock {
 				int k = part.IndexOf('='); if (k <= 0) continue;
 				fields[Uri.UnescapeDataString(part.Substring(0, k).Replace('+', ' '))] = Uri.UnescapeDataString(part.Substring(k + 1).Replace('+', ' '));
 			}
-			string tok2; fields.TryGetValue("token", out tok2);
+			string formToken; fields.TryGetValue("token", out formToken);
 			// A wrong or missing token skips the import but still redirects; import errors are
 			// ignored so the app page still loads.
-			if (tok2 == token) {
+			if (formToken == token) {
 				string data; fields.TryGetValue("data", out data);
 				try { store.Apply(new Dictionary<string, object> { { "op", "import" }, { "data", Json.DeserializeObject(data ?? "{}") } }); } catch { }
 			}
